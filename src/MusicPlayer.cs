@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using YoutubeExplode;
