@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using NAudio.CoreAudioApi;
 using NAudio.CoreAudioApi.Interfaces;
+using NAudio.Wasapi.CoreAudioApi.Interfaces;
 using NAudio.Wave;
 
 namespace VoiceChat.Client;
@@ -74,7 +75,7 @@ public static class ProcessLoopback
                 vt = (short)VarEnum.VT_BLOB,
                 blobVal = new Blob { Length = size, Data = blob },
             }, variant, false);
-            // The parameters are read during the call, so they are freed once it returns.
+            // The call copies the parameters, so freeing them need not wait for the completion.
             var completion = new Completion();
             ActivateAudioInterfaceAsync(VirtualDevice, typeof(IAudioClient).GUID, variant, completion, out var operation);
             completion.Done.Wait(token);
@@ -98,23 +99,12 @@ public static class ProcessLoopback
         public int ProcessLoopbackMode;
     }
 
-    // The completion may come on any thread, so the handler is agile.
+    // The completion may come on any thread, so the handler is agile. NAudio keeps IAgileObject
+    // to itself.
     private sealed class Completion : IActivateAudioInterfaceCompletionHandler, IAgileObject
     {
         public readonly ManualResetEventSlim Done = new();
         public void ActivateCompleted(IActivateAudioInterfaceAsyncOperation operation) => Done.Set();
-    }
-
-    [ComImport, Guid("41D949AB-9862-444A-80F6-C261334DA5EB"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    internal interface IActivateAudioInterfaceCompletionHandler
-    {
-        void ActivateCompleted(IActivateAudioInterfaceAsyncOperation operation);
-    }
-
-    [ComImport, Guid("72A22D78-CDE4-431D-B8CC-843A71199B6D"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    internal interface IActivateAudioInterfaceAsyncOperation
-    {
-        void GetActivateResult(out int activateResult, [MarshalAs(UnmanagedType.IUnknown)] out object activatedInterface);
     }
 
     [ComImport, Guid("94EA2B94-E9CC-49E0-C0FF-EE64CA8F5B90"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
