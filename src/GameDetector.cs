@@ -86,7 +86,7 @@ public sealed class GameDetector : IDisposable
             var parts = path.Split('\\', '/');
             foreach (var library in Libraries)
                 for (int i = 0; i + library.Length < parts.Length - 1; i++)
-                    if (library.Select((name, j) => parts[i + j].Equals(name, StringComparison.OrdinalIgnoreCase)).All(same => same))
+                    if (parts.Skip(i).Take(library.Length).SequenceEqual(library, StringComparer.OrdinalIgnoreCase))
                         return new Game { Name = parts[i + library.Length], StartedAt = p.StartTime };
         }
         catch { }
