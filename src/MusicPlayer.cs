@@ -84,12 +84,13 @@ internal sealed class MusicPlayer : IDisposable
         new { id = id.Value, title, author, durationMs = (long)(duration ?? default).TotalMilliseconds,
               thumb = $"https://i.ytimg.com/vi/{id.Value}/mqdefault.jpg" };
 
-    // A malformed id would otherwise be written into the cache path unfiltered.
+    // Only the parsed id names the cache file; a link's raw text would otherwise be written into
+    // the cache path unfiltered.
     public void Preload(string videoId)
     {
         // Preload stays silent on an invalid id; Play also returns without any status.
-        if (YoutubeExplode.Videos.VideoId.TryParse(videoId) is null) return;
-        _ = GetFile(videoId).ContinueWith(t => t.Exception,
+        if (YoutubeExplode.Videos.VideoId.TryParse(videoId) is not { } id) return;
+        _ = GetFile(id.Value).ContinueWith(t => t.Exception,
             TaskScheduler.Default); // observed, so a failed prefetch is not "unobserved"
     }
 
@@ -175,7 +176,7 @@ internal sealed class MusicPlayer : IDisposable
     /// only the position changes — no re-download, no gap.
     public async Task Play(string videoId, long positionMs)
     {
-        if (YoutubeExplode.Videos.VideoId.TryParse(videoId) is null) return;
+        if (YoutubeExplode.Videos.VideoId.TryParse(videoId) is not { } id) return;
         // Claim this request before any await.
         var seq = Interlocked.Increment(ref _seq);
 
@@ -188,7 +189,7 @@ internal sealed class MusicPlayer : IDisposable
         Status?.Invoke(new { videoId, status = "loading" });
 
         string path;
-        try { path = await GetFile(videoId); }
+        try { path = await GetFile(id.Value); }
         catch (Exception ex) { if (seq == _seq) Status?.Invoke(new { videoId, status = "error", message = Friendly(ex) }); return; }
         // Every await can let a newer Play, Pause or Stop bump _seq; after one, this request must
         // drop out without touching the player or sending a status.
