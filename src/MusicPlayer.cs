@@ -235,9 +235,10 @@ internal sealed class MusicPlayer : IDisposable
                     var volumeNode = new VolumeSampleProvider(reader.ToSampleProvider()) { Volume = _volume };
 
                     var dev = AudioOutput.FindDevice(_deviceLabel);
+                    WasapiOut? output = null;
                     try
                     {
-                        var output = new WasapiOut(dev, NAudio.CoreAudioApi.AudioClientShareMode.Shared,
+                        output = new WasapiOut(dev, NAudio.CoreAudioApi.AudioClientShareMode.Shared,
                             useEventSync: true, latency: 100);
                         output.Init(volumeNode);
                         output.Play();
@@ -245,6 +246,7 @@ internal sealed class MusicPlayer : IDisposable
                         // device leaves the player empty rather than half-built.
                         _reader = reader; _volumeNode = volumeNode; _out = output; _videoId = videoId;
                     }
+                    catch { output?.Dispose(); reader.Dispose(); throw; }
                     finally { dev?.Dispose(); }
                 }
             }
