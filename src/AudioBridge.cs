@@ -220,7 +220,8 @@ public sealed class AudioBridge : IDisposable
                 }, stop.Token);
             }
             catch { }
-            stop.Cancel();
+            // The handler disposes stop once its 2 s wait is over, so a late return finds it gone.
+            try { stop.Cancel(); } catch (ObjectDisposedException) { }
         })
         { IsBackground = true, Name = "Hop ekran sesi yakalama" };
         thread.Start();
