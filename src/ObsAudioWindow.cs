@@ -24,9 +24,9 @@ public sealed class ObsAudioWindow : IDisposable
     private const string ClassName = "HopAudioCaptureWindow";
     private const string OwnerClassName = "HopAudioCaptureOwner";
 
-    // Kept alive as long as the window classes exist: the native side holds
-    // only a function pointer to this delegate.
-    private readonly WndProc _proc = DefWindowProc;
+    // Static, so it lives as long as the window classes: they are registered once per
+    // process, and the native side holds only a function pointer to this delegate.
+    private static readonly WndProc _proc = DefWindowProc;
     /// <summary>
     /// Zero means no window; Dispose relies on this to run safely more than once.
     /// </summary>
