@@ -33,7 +33,7 @@ namespace VoiceChat.Client
 
         private readonly GameDetector _games = new GameDetector();
         private readonly ObsAudioWindow _obsAudio = new ObsAudioWindow();
-        private readonly AudioBridge _audioBridge = new AudioBridge("https://" + AppHost);
+        private readonly AudioBridge _audioBridge = new AudioBridge(AppOrigin);
         private readonly PrefsStore _prefs = new PrefsStore();
         private readonly SessionStore _session = new SessionStore();
         private readonly Keybinds _keybinds = new Keybinds();
@@ -345,15 +345,14 @@ namespace VoiceChat.Client
                 await core.AddScriptToExecuteOnDocumentCreatedAsync(_prefs.BootstrapScript());
                 _core = core;
 
-                string initialScriptId = await core.AddScriptToExecuteOnDocumentCreatedAsync(_session.BootstrapScript());
                 // The id is kept so SetSession can swap this script later.
-                _sessionScriptId = initialScriptId;
+                _sessionScriptId = await core.AddScriptToExecuteOnDocumentCreatedAsync(_session.BootstrapScript());
                 _updater = new Updater(SendToJs);
                 _updater.Start();
 
                 // Setting Source must stay after the script registrations above. Otherwise the
                 // first page would load without prefs and session.
-                webView.Source = new Uri("https://" + AppHost + "/index.html");
+                webView.Source = new Uri(AppOrigin + "/index.html");
 
                 webView.CoreWebView2.WebMessageReceived += OnWebMessageReceived;
                 webView.CoreWebView2.PermissionRequested += (s, args) =>
@@ -421,7 +420,7 @@ namespace VoiceChat.Client
             try
             {
                 string tempRoot = Path.GetTempPath();
-                foreach (string dir in Directory.GetDirectories(tempRoot, "VoiceChatClient_*"))
+                foreach (string dir in Directory.GetDirectories(tempRoot, ProfilePrefix + "*"))
                 {
                     try
                     {
