@@ -541,12 +541,12 @@ namespace VoiceChat.Client
                         case "state_changed":
                         {
                             if (!(message.Data is JsonElement scData)) break;
-                            bool mIsMute = false, mIsDeaf = false;
+                            bool isMuted = false, isDeafened = false;
                             // GetBoolean throws on a non-boolean value. The outer catch then logs
                             // the error, and the tray state stays unchanged for this message.
-                            if (scData.TryGetProperty("isMuted", out JsonElement m)) mIsMute = m.GetBoolean();
-                            if (scData.TryGetProperty("isDeafened", out JsonElement d)) mIsDeaf = d.GetBoolean();
-                            UpdateTrayVoiceState(mIsMute, mIsDeaf);
+                            if (scData.TryGetProperty("isMuted", out JsonElement m)) isMuted = m.GetBoolean();
+                            if (scData.TryGetProperty("isDeafened", out JsonElement d)) isDeafened = d.GetBoolean();
+                            UpdateTrayVoiceState(isMuted, isDeafened);
                             break;
                         }
                         case "mic_overlay":

@@ -38,7 +38,7 @@ public sealed class MicOverlayWindow : Window
     /// W and H are the pill's own size; the window is 12 larger each way so the 6-unit margin
     /// leaves room for the drop shadow.
     /// </summary>
-    private const double W = 252, H = 42, Margin_ = 18;
+    private const double W = 252, H = 42, EdgeMargin = 18;
 
     private readonly PrefsStore _prefs;
     private readonly Action _toggleMute;
@@ -283,13 +283,13 @@ public sealed class MicOverlayWindow : Window
         {
             // A new, unfrozen brush is needed here because the shared frozen ones cannot be
             // animated.
-            var settle = new SolidColorBrush(Color.FromRgb(242, 63, 67));
-            _pill.BorderBrush = settle;
+            var border = new SolidColorBrush(Color.FromRgb(242, 63, 67));
+            _pill.BorderBrush = border;
             _pill.BorderThickness = new Thickness(1.5);
             // Opacity goes 1.0 to 0.35 in 450 ms and back, so one full blink lasts 900 ms.
-            var bre = new System.Windows.Media.Animation.DoubleAnimation(1.0, 0.35, TimeSpan.FromMilliseconds(450))
+            var blink = new System.Windows.Media.Animation.DoubleAnimation(1.0, 0.35, TimeSpan.FromMilliseconds(450))
                 { AutoReverse = true, RepeatBehavior = System.Windows.Media.Animation.RepeatBehavior.Forever };
-            settle.BeginAnimation(Brush.OpacityProperty, bre);
+            border.BeginAnimation(Brush.OpacityProperty, blink);
             _label.Foreground = Red;
         }
         else if (look == 1) // konuşuyor — yeşil çerçeve
@@ -345,8 +345,8 @@ public sealed class MicOverlayWindow : Window
         var wa = SystemParameters.WorkArea;
         // WorkArea excludes the taskbar, so the default spot sits 18 units inside the bottom-right
         // corner of the usable area.
-        Left = wa.Right - Width - Margin_;
-        Top = wa.Bottom - Height - Margin_;
+        Left = wa.Right - Width - EdgeMargin;
+        Top = wa.Bottom - Height - EdgeMargin;
     }
 
     private void SavePosition()
@@ -392,7 +392,7 @@ public sealed class MicOverlayWindow : Window
     /// Yuvarlak, simge fontlu, imlecin altında hafifçe soluklaşan düğme.
     private static Button IconButton(string glyph, Path? slash, string tip, Action onClick)
     {
-        var word = new TextBlock
+        var glyphText = new TextBlock
         {
             Text = glyph,
             FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"),
@@ -402,7 +402,7 @@ public sealed class MicOverlayWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
         };
         var stack = new Grid();
-        stack.Children.Add(word);
+        stack.Children.Add(glyphText);
         if (slash != null) stack.Children.Add(slash);
 
         var btn = new Button
