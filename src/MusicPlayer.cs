@@ -13,8 +13,7 @@ namespace VoiceChat.Client;
 
 // YouTube search → m4a download → NAudio playback. Plays locally only.
 //
-// Failure looks like
-//   Caught here and surfaced as a status message.
+// Failures are caught here and surfaced as status messages.
 //
 // Downloads are kept on disk, size-bounded, so a track that was played or
 // preloaded once is served from the cache afterwards.
